@@ -3,8 +3,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using ModelReplacement;
 using UnityEngine;
-using GameNetworkManager = global::GameNetworkManager;
-using Terminal = global::Terminal;
 
 namespace AR
 {

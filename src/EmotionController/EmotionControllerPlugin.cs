@@ -1,6 +1,8 @@
+using AR;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
+using ModelReplacement;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -40,6 +42,11 @@ namespace EmotionController
 
             Emotions = Config.Bind("Facial Movements", "Facial Movements", true,
                 "If true, eye tracking, blinking, mouth movements, and glowing bits are enabled on associated models.");
+
+            ModelReplacementAPI.RegisterSuitModelReplacement("Wanderer", typeof(WANDERER));
+            ModelReplacementAPI.RegisterSuitModelReplacement("Faruzan", typeof(FARUZAN));
+            ModelReplacementAPI.RegisterSuitModelReplacement("Layla", typeof(LAYLA));
+            ModelReplacementAPI.RegisterSuitModelReplacement("Dori", typeof(DORI));
 
             // The setting is read only once at startup, so changing it takes effect only after a
             // restart; when false, no patches are applied at all.
