@@ -122,7 +122,7 @@ namespace EmotionController
             "Dori"
         };
         /// <summary>
-        /// Degrees subtracted from the computed head pitch, so a smaller model tilts its head up
+        /// Degrees added to the computed head pitch, so a smaller model tilts its head up
         /// further to reach the same target.
         /// </summary>
         public float childModelHeadPitchOffset = 15f;
@@ -766,9 +766,9 @@ namespace EmotionController
             float yaw = Mathf.Atan2(rightDot, forwardDot) * Mathf.Rad2Deg;
             float pitch = Mathf.Atan2(upDot, forwardDot) * Mathf.Rad2Deg;
 
-            // With a bias of 15 and a raw pitch of 10, pitch becomes -5 and the head tilts
-            // slightly down.
-            pitch -= pitchBiasDegrees;
+            // With a bias of 15 and a raw pitch of 10, pitch becomes 25 (then clamped to the up
+            // limit) and the head tilts further up.
+            pitch += pitchBiasDegrees;
 
             yaw = Mathf.Clamp(yaw, -maxYaw, maxYaw);
             // Up and down use separate limits; with the defaults, pitch ranges from -25 to 18
