@@ -85,6 +85,8 @@ namespace SuitPack.Tests
             FrameDriver.Run(3f);
             Assert.Equal(0f, Yaw(_head), 0.5f);
             Assert.Equal(0f, EyeTurn(_leftEye), 0.5f);
+            FrameDriver.Run(56f);
+            Assert.Equal(15f, Yaw(_head), 0.5f);
         }
 
         [Fact]
