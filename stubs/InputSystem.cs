@@ -7,9 +7,6 @@ namespace UnityEngine.InputSystem
     public enum Key
     {
         None,
-        Space,
-        Enter,
-        Escape,
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z
     }
 

@@ -9,8 +9,7 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Temp,
-        Persistent
+        Temp
     }
 }
 
@@ -18,8 +17,6 @@ namespace Unity.Netcode
 {
     public enum NetworkDelivery
     {
-        Unreliable,
-        Reliable,
         ReliableSequenced
     }
 
@@ -185,7 +182,6 @@ namespace Unity.Netcode
 
         public ulong NetworkObjectId { get; private set; }
         public ulong OwnerClientId { get; private set; }
-        public bool IsSpawned => _manager != null;
 
         /// <summary>
         /// Spawns this peer's copy with the given owner. Copies spawned in the same order on each peer get
