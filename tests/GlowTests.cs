@@ -138,7 +138,6 @@ namespace SuitPack.Tests
             FrameDriver.Step();
 
             Press(Key.L);
-            FrameDriver.Step();
 
             Assert.Equal(Color.white, Game.Glow(faces[1][0]));
             Assert.Equal(Color.white, Game.Glow(faces[0][1]));
