@@ -242,6 +242,7 @@ namespace UnityEngine
         internal static readonly List<Object> PendingDestroy = new List<Object>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<Type, int> ExecutionOrders = new Dictionary<Type, int>();
 
         public static void Step(float deltaTime = 1f / 60f)
         {
@@ -250,7 +251,7 @@ namespace UnityEngine
             Time.frameCount++;
 
             var behaviours = Object.Live.OfType<MonoBehaviour>()
-                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0)
+                .OrderBy(b => ExecutionOrder(b.GetType()))
                 .ToList();
             foreach (var b in behaviours.Where(b => b && b.enabled && !b._started))
             {
@@ -283,6 +284,15 @@ namespace UnityEngine
             {
                 Step(deltaTime);
             }
+        }
+
+        private static int ExecutionOrder(Type type)
+        {
+            if (!ExecutionOrders.TryGetValue(type, out int order))
+            {
+                ExecutionOrders[type] = order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            }
+            return order;
         }
 
         internal static void Advance(Coroutine c)
