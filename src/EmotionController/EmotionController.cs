@@ -234,10 +234,10 @@ namespace EmotionController
             _glowNetworkSendTimer -= Time.deltaTime;
 
             // The 0.01 threshold and the timer must both pass before anything is sent. A fade that
-            // ends between sends keeps its last sent value until a change of more than 0.01. For
-            // example, if decay stops at 0.005 after sending 0.012, the final 0 is never sent to
-            // peers.
-            bool changedEnough = Mathf.Abs(intensity - _lastSentGlowIntensity) > 0.01f;
+            // ends at 0 within 0.01 of the last sent value still sends the final 0 once the timer
+            // passes, so peers turn the glow fully off.
+            bool changedEnough = Mathf.Abs(intensity - _lastSentGlowIntensity) > 0.01f
+                || (intensity == 0f && _lastSentGlowIntensity != 0f);
             bool timeToSend    = _glowNetworkSendTimer <= 0f;
 
             if (changedEnough && timeToSend)
